@@ -187,14 +187,11 @@ internal sealed class LauncherForm : Form
 		// only to the appended text.
 		news.SelectionStart = news.TextLength;
 		news.SelectionLength = 0;
-		// The RichTextBox keeps its own copy of the selection font, so the Font object can be
-		// disposed right after appending.
-		using (var font = new Font("Segoe UI", size, style))
-		{
-			news.SelectionFont = font;
-			news.SelectionColor = color;
-			news.AppendText(text);
-		}
+		// Mono's RichTextBox keeps the selection Font object itself rather than a copy, so it is not
+		// disposed here.
+		news.SelectionFont = new Font("Segoe UI", size, style);
+		news.SelectionColor = color;
+		news.AppendText(text);
 	}
 
 	private void CheckUpdates()
