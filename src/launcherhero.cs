@@ -7,9 +7,8 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class LauncherHero : Control
 {
-	protected override void OnPaint(PaintEventArgs e)
+	internal LauncherHero()
 	{
-		e.Graphics.Clear(Color.FromArgb(30, 28, 24));
-		using (var line = new Pen(Color.FromArgb(100, 81, 47))) e.Graphics.DrawLine(line, 0, Height - 1, Width, Height - 1);
+		BackColor = Color.FromArgb(30, 28, 24);
 	}
 }
