@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 internal sealed class LauncherForm : Form
 {
-	private readonly string app, updateDirectory, updateUrl;
+	private readonly string baseDirectory, updateDirectory, updateUrl;
 	private readonly RichTextBox news = new RichTextBox();
 	private readonly Label state = new Label(), version = new Label(), hint = new Label();
 	private readonly Button play = new Button(), refresh = new Button();
@@ -18,12 +18,12 @@ internal sealed class LauncherForm : Form
 	private Process client;
 	private bool updating;
 
-	internal LauncherForm(string app, string updateDirectory, string updateUrl)
+	internal LauncherForm(string baseDirectory, string updateDirectory, string updateUrl)
 	{
-		this.app = app;
+		this.baseDirectory = baseDirectory;
 		this.updateDirectory = updateDirectory;
 		this.updateUrl = updateUrl;
-		jar = Path.Combine(app, "app", "Salaria.jar");
+		jar = Path.Combine(baseDirectory, "app", "Salaria.jar");
 		Text = "Salaria Launcher";
 		ClientSize = new Size(940, 650);
 		MinimumSize = new Size(860, 640);
@@ -244,9 +244,9 @@ internal sealed class LauncherForm : Form
 			// is off so the returned Process can be polled for exit.
 			client = Process.Start(new ProcessStartInfo
 			{
-				FileName = Path.Combine(app, "runtime", "bin", "javaw.exe"),
+				FileName = Path.Combine(baseDirectory, "runtime", "bin", "javaw.exe"),
 				Arguments = "-Djpackage.app-version=1.0.0 -cp \"" + jar + "\" Application",
-				WorkingDirectory = app,
+				WorkingDirectory = baseDirectory,
 				UseShellExecute = false
 			});
 			// Play stays disabled until the timer sees the process exit, so only one client is
